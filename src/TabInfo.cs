@@ -1,0 +1,34 @@
+using System;
+using System.Drawing.Imaging;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
+using CefSharp;
+using CefSharp.WinForms;
+using TradeWright.UI.Forms;
+using System.Linq.Expressions;
+
+namespace JalleDor
+{
+    /// <summary>
+    /// Per-tab browser state.
+    /// </summary>
+    public class TabInfo
+    {
+        public ChromiumWebBrowser browser;
+        /// <summary>
+        /// Zero until a native window handle is assigned.
+        /// </summary>
+        public IntPtr browserHwnd = IntPtr.Zero;
+
+        public string title;
+        /// <summary>
+        /// Navigation and loading flags for this tab's browser.
+        /// </summary>
+        public bool canGoBack;
+        public bool canGoForward;
+        public bool canReload;
+        public bool isLoading;
+    }
+}
