@@ -210,7 +210,10 @@ namespace JalleDor
             if (force_update)
             {
                 if (MessageBox.Show(description, GetString("App_UpdateWindow_ThereIsNewVersion"), MessageBoxButtons.OKCancel) == System.Windows.Forms.DialogResult.Cancel)
+                {
                     Application.Exit();
+                    return;
+                }
             }
             else
             {
