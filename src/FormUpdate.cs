@@ -29,12 +29,13 @@ namespace JalleDor
             {
                 if (e.Error != null)
                     Close();
-                if (e.Error != null || e.Cancelled)
-                    return;
-                downloaded = true;
-                Process.Start(file);
-                // Not Application.Exit, which leaves Mono's main loop running under a modal dialog.
-                Environment.Exit(0);
+                else if (!e.Cancelled)
+                {
+                    downloaded = true;
+                    Process.Start(file);
+                    // Not Application.Exit, which leaves Mono's main loop running under a modal dialog.
+                    Environment.Exit(0);
+                }
             };
             Shown += (s, e) => client.DownloadFileAsync(new Uri(downloadUrl), file);
         }
