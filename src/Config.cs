@@ -242,8 +242,9 @@ namespace JalleDor
         }
 
         public static string GetString(string key) {
-            string value;
-            data.langs[data.lang].langStrings.TryGetValue(key, out value);
+            string value = null;
+            if (data.langs.ContainsKey(data.lang))
+                data.langs[data.lang].langStrings.TryGetValue(key, out value);
             if (value == null || value == "")
             {
                 data.langs["en-ww"].langStrings.TryGetValue(key, out value);

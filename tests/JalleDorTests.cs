@@ -108,6 +108,11 @@ namespace JalleDor.Tests
             Assert.Equal("有新版本", Config.GetString("App_UpdateWindow_ThereIsNewVersion"));
             Assert.Equal("JalleDor", Config.GetString("App_Name"));
             Assert.Equal("No_Such_Key", Config.GetString("No_Such_Key"));
+
+            Config.data = new Config.Data();
+            Form1.fastestServer = Task.FromResult("http://localhost:1/");
+            await Config.Update("ja-JP");
+            Assert.Equal("App_Name", Config.GetString("App_Name"));
         }
 
         [Fact]
