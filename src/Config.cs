@@ -128,8 +128,7 @@ namespace JalleDor
             catch (Exception)
             { }
 
-            var checkTask = CheckVersion();
-            return;
+            _ = CheckVersion();
         }
 
         public static string MD5(string s)
@@ -205,7 +204,7 @@ namespace JalleDor
                 return;
 
             string description = (string)(data.lang.StartsWith("zh") ? obj["data"]["description"] : obj["data"]["description_en"]);
-            bool force_update = (int)obj["data"]["force_update"] == 1 ? true : false;
+            bool force_update = (int)obj["data"]["force_update"] == 1;
 
             if (force_update)
             {
