@@ -208,7 +208,7 @@ namespace JalleDor
 
             if (force_update)
             {
-                if (MessageBox.Show(description, GetString("App_UpdateWindow_ThereIsNewVersion"), MessageBoxButtons.OKCancel) == System.Windows.Forms.DialogResult.Cancel)
+                if (MessageBox.Show(description, GetString("App_UpdateWindow_ThereIsNewVersion"), MessageBoxButtons.OKCancel) == DialogResult.Cancel)
                 {
                     Application.Exit();
                     return;
@@ -216,7 +216,7 @@ namespace JalleDor
             }
             else
             {
-                if (MessageBox.Show(description, GetString("App_UpdateWindow_ThereIsNewVersion"), MessageBoxButtons.OKCancel) == System.Windows.Forms.DialogResult.Cancel)
+                if (MessageBox.Show(description, GetString("App_UpdateWindow_ThereIsNewVersion"), MessageBoxButtons.OKCancel) == DialogResult.Cancel)
                     return;
             }
 
