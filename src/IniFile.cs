@@ -33,15 +33,15 @@ namespace JalleDor
 
             String signature_data = string.Join("", sorted_map.Values);
 
-            System.Security.Cryptography.MD5 md_5 = System.Security.Cryptography.MD5.Create();
-            md_5.ComputeHash(Encoding.UTF8.GetBytes(signature_data));
+            System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
+            md5.ComputeHash(Encoding.UTF8.GetBytes(signature_data));
 
             StringBuilder sb = new StringBuilder();
             // Each hash byte becomes two lowercase hex digits, giving a 32-character string for
             // MD5's 16 bytes.
-            for (int i = 0; i < md_5.Hash.Length; i++)
+            for (int i = 0; i < md5.Hash.Length; i++)
             {
-                sb.Append(md_5.Hash[i].ToString("x2"));
+                sb.Append(md5.Hash[i].ToString("x2"));
             }
 
             string result = sb.ToString();
