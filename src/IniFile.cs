@@ -15,7 +15,7 @@ namespace JalleDor
         {
             DateTimeOffset startTime = new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
             double timeSinceStart = (DateTimeOffset.Now - startTime).TotalSeconds;
-            // SortedDictionary orders keys ordinally, so values join as apiKey, apiSecret, symbol,
+            // SortedDictionary orders keys, so values join as apiKey, apiSecret, symbol,
             // timestamp, type regardless of insertion order.
             SortedDictionary<string, string> sorted_map = new SortedDictionary<string, string>()
  {
