@@ -1,13 +1,5 @@
 using System;
-using System.Drawing.Imaging;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
-using CefSharp;
 using CefSharp.WinForms;
-using TradeWright.UI.Forms;
-using System.Linq.Expressions;
 
 namespace JalleDor
 {
